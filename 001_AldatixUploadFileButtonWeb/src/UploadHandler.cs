@@ -1,0 +1,18 @@
+using Telerik.Windows;
+
+namespace Aldatix.UploadFileButton.Web
+{
+    public class UploadHandler : RadUploadHandler
+    {
+        public override bool SaveChunkData(string filePath, long position, byte[] buffer, int contentLength, out int savedBytes)
+        {
+            string param = this.GetQueryParameter("MyParameter");
+
+            // savedBytes is set by the base implementation.
+            base.SaveChunkData(filePath, position, buffer, contentLength, out savedBytes);
+
+            // Reports every chunk as saved; the base call's return value is not used.
+            return true;
+        }
+    }
+}
