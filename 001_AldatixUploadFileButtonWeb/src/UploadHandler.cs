@@ -1,8 +1,8 @@
-using Telerik.Windows;
+using _341147_UploadExample.Web;
 
 namespace Aldatix.UploadFileButton.Web
 {
-    public class UploadHandler : RadUploadHandler
+    public class UploadHandler : SampleUploadHandler
     {
         public override bool SaveChunkData(string filePath, long position, byte[] buffer, int contentLength, out int savedBytes)
         {
