@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="_341147_UploadExample.Web.SampleUploadHandler" %>

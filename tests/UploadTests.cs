@@ -1,0 +1,112 @@
+namespace BackEnd.Tests;
+
+public sealed class UploadTests : IClassFixture<Site>, IDisposable
+{
+    private const string Example = "example/SampleUploadHandler.ashx";
+
+    private const string Aldatix = "aldatix/UploadHandler.ashx";
+
+    private readonly Site site;
+
+    private readonly string folder = Directory.CreateTempSubdirectory().FullName;
+
+    public UploadTests(Site site)
+    {
+        this.site = site;
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
+    public void ChunksAreWrittenAtTheirPositions()
+    {
+        var first = Upload(Example, "a.txt", 0, "Hello, ", ("RadUAG_newFileRequest", "True"));
+        Assert.Equal("true", first["0_RadUAG_success"]);
+        var last = Upload(Example, "a.txt", 7, "world", ("RadUAG_finalFileRequest", "True"));
+        Assert.Equal("Hello, world", Read("a.txt"));
+        Assert.Equal("a.txt", last["0_RadUAG_fileName"]);
+        Assert.Equal("", last["0_RadUAG_associatedData"]);
+    }
+
+    [Fact]
+    public void FilesOfOneRequestAreAnsweredPerFileId()
+    {
+        var answer = site.Post(Example, ["first", "second"], ("RadUAG_targetPhysicalFolder", folder),
+            ("0_RadUAG_fileName", "a.txt"), ("0_RadUAG_position", "0"), ("1_RadUAG_fileName", "b.txt"), ("1_RadUAG_position", "0"));
+        Assert.Equal("first", Read("a.txt"));
+        Assert.Equal("second", Read("b.txt"));
+        Assert.Equal("true", answer["0_RadUAG_success"]);
+        Assert.Equal("true", answer["1_RadUAG_success"]);
+    }
+
+    [Fact]
+    public void CancelRemovesThePartlyUploadedFile()
+    {
+        Upload(Example, "a.txt", 0, "part", ("RadUAG_newFileRequest", "True"));
+        var answer = site.Post(Example, [], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetPhysicalFolder", folder), ("RadUAG_cancel", "True"));
+        Assert.Equal("true", answer["RadUAG_success"]);
+        Assert.False(File.Exists(Path.Combine(folder, "a.txt")));
+    }
+
+    [Fact]
+    public void AldatixHandlerSavesTheFile()
+    {
+        var answer = Upload(Aldatix, "a.txt", 0, "data", ("MyParameter", "value"), ("RadUAG_finalFileRequest", "True"));
+        Assert.Equal("data", Read("a.txt"));
+        Assert.Equal("a.txt", answer["0_RadUAG_fileName"]);
+    }
+
+    [Fact]
+    public void ExistingFileIsReplacedOnlyWhenOverwriteIsAsked()
+    {
+        File.WriteAllText(Path.Combine(folder, "a.txt"), "old content");
+        var refused = Upload(Example, "a.txt", 0, "new", ("RadUAG_newFileRequest", "True"));
+        Assert.Equal("false", refused["0_RadUAG_success"]);
+        Assert.Contains("File already exists", refused["0_RadUAG_message"]);
+        Assert.Equal("old content", Read("a.txt"));
+
+        Upload(Example, "a.txt", 0, "new", ("RadUAG_newFileRequest", "True"), ("RadUAG_overwriteExistingFiles", "True"));
+        Assert.Equal("new", Read("a.txt"));
+    }
+
+    [Fact]
+    public void EmptyFileNameIsRefused()
+    {
+        var answer = Upload(Example, "", 0, "data");
+        Assert.Equal("false", answer["RadUAG_success"]);
+        Assert.Equal("Empty file name", answer["RadUAG_message"]);
+    }
+
+    [Fact]
+    public void TargetFolderIsMappedInsideTheSiteOnly()
+    {
+        string name = "test-" + Guid.NewGuid().ToString("N");
+        string inside = Directory.CreateDirectory(Path.Combine(Site.Root, "002_341147UploadExampleWeb", name)).FullName;
+        try
+        {
+            site.Post(Example, ["data"], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetFolder", name), ("RadUAG_position", "0"));
+            Assert.Equal("data", File.ReadAllText(Path.Combine(inside, "a.txt")));
+        }
+        finally
+        {
+            Directory.Delete(inside, true);
+        }
+
+        var outside = site.Post(Example, ["data"], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetFolder", "../.."), ("RadUAG_position", "0"));
+        Assert.Equal("false", outside["0_RadUAG_success"]);
+        Assert.Contains("Error finding target folder", outside["0_RadUAG_message"]);
+    }
+
+    private Dictionary<string, string> Upload(string handler, string fileName, long position, string content, params (string, string)[] fields)
+    {
+        return site.Post(handler, [content], [("RadUAG_fileName", fileName), ("RadUAG_targetPhysicalFolder", folder), ("RadUAG_position", position.ToString()), .. fields]);
+    }
+
+    private string Read(string fileName)
+    {
+        return File.ReadAllText(Path.Combine(folder, fileName));
+    }
+}
