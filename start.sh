@@ -7,6 +7,7 @@ PORT=${PORT:-8080}
 FASTCGI_PORT=$((PORT + 1))
 dotnet build 001_AldatixUploadFileButtonWeb/Aldatix.UploadFileButton.Web.csproj
 tmp=$(mktemp -d)
+chmod 755 "$tmp" # nginx's workers keep request bodies in it
 trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$tmp"' EXIT
 fastcgi-mono-server4 /applications=/aldatix:$PWD/001_AldatixUploadFileButtonWeb,/example:$PWD/002_341147UploadExampleWeb \
     /socket=tcp:127.0.0.1:$FASTCGI_PORT &

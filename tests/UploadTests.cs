@@ -23,10 +23,12 @@ public sealed class UploadTests : IClassFixture<Site>, IDisposable
     [Fact]
     public void ChunksAreWrittenAtTheirPositions()
     {
-        var first = Upload(Example, "a.txt", 0, "Hello, ", ("RadUAG_newFileRequest", "True"));
+        // A chunk above nginx's default 1 MB body limit, within ASP.NET's 4 MB.
+        string chunk = new string('x', 2 << 20);
+        var first = Upload(Example, "a.txt", 0, chunk, ("RadUAG_newFileRequest", "True"));
         Assert.Equal("true", first["0_RadUAG_success"]);
-        var last = Upload(Example, "a.txt", 7, "world", ("RadUAG_finalFileRequest", "True"));
-        Assert.Equal("Hello, world", Read("a.txt"));
+        var last = Upload(Example, "a.txt", chunk.Length, "world", ("RadUAG_finalFileRequest", "True"));
+        Assert.Equal(chunk + "world", Read("a.txt"));
         Assert.Equal("a.txt", last["0_RadUAG_fileName"]);
         Assert.Equal("", last["0_RadUAG_associatedData"]);
     }
