@@ -62,6 +62,13 @@ public sealed class UploadTests : IClassFixture<Site>, IDisposable
     }
 
     [Fact]
+    public void AldatixHandlerReportsAFailedSave()
+    {
+        var answer = site.Post(Aldatix, ["data"], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetPhysicalFolder", Path.Combine(folder, "missing")), ("RadUAG_position", "0"));
+        Assert.Equal("false", answer["0_RadUAG_success"]);
+    }
+
+    [Fact]
     public void ExistingFileIsReplacedOnlyWhenOverwriteIsAsked()
     {
         File.WriteAllText(Path.Combine(folder, "a.txt"), "old content");

@@ -9,10 +9,7 @@ namespace Aldatix.UploadFileButton.Web
             string param = this.GetQueryParameter("MyParameter");
 
             // savedBytes is set by the base implementation.
-            base.SaveChunkData(filePath, position, buffer, contentLength, out savedBytes);
-
-            // Reports every chunk as saved; the base call's return value is not used.
-            return true;
+            return base.SaveChunkData(filePath, position, buffer, contentLength, out savedBytes);
         }
     }
 }
