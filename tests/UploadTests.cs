@@ -8,7 +8,7 @@ public sealed class UploadTests : IClassFixture<Site>, IDisposable
 
     private readonly Site site;
 
-    private readonly string folder = Directory.CreateTempSubdirectory().FullName;
+    private readonly string name = "test-" + Guid.NewGuid().ToString("N");
 
     public UploadTests(Site site)
     {
@@ -17,7 +17,8 @@ public sealed class UploadTests : IClassFixture<Site>, IDisposable
 
     public void Dispose()
     {
-        Directory.Delete(folder, true);
+        Directory.Delete(Folder(Example), true);
+        Directory.Delete(Folder(Aldatix), true);
     }
 
     [Fact]
@@ -28,7 +29,7 @@ public sealed class UploadTests : IClassFixture<Site>, IDisposable
         var first = Upload(Example, "a.txt", 0, chunk, ("RadUAG_newFileRequest", "True"));
         Assert.Equal("true", first["0_RadUAG_success"]);
         var last = Upload(Example, "a.txt", chunk.Length, "world", ("RadUAG_finalFileRequest", "True"));
-        Assert.Equal(chunk + "world", Read("a.txt"));
+        Assert.Equal(chunk + "world", Read(Example, "a.txt"));
         Assert.Equal("a.txt", last["0_RadUAG_fileName"]);
         Assert.Equal("", last["0_RadUAG_associatedData"]);
     }
@@ -36,10 +37,10 @@ public sealed class UploadTests : IClassFixture<Site>, IDisposable
     [Fact]
     public void FilesOfOneRequestAreAnsweredPerFileId()
     {
-        var answer = site.Post(Example, ["first", "second"], ("RadUAG_targetPhysicalFolder", folder),
+        var answer = site.Post(Example, ["first", "second"], ("RadUAG_targetPhysicalFolder", Folder(Example)),
             ("0_RadUAG_fileName", "a.txt"), ("0_RadUAG_position", "0"), ("1_RadUAG_fileName", "b.txt"), ("1_RadUAG_position", "0"));
-        Assert.Equal("first", Read("a.txt"));
-        Assert.Equal("second", Read("b.txt"));
+        Assert.Equal("first", Read(Example, "a.txt"));
+        Assert.Equal("second", Read(Example, "b.txt"));
         Assert.Equal("true", answer["0_RadUAG_success"]);
         Assert.Equal("true", answer["1_RadUAG_success"]);
     }
@@ -48,37 +49,37 @@ public sealed class UploadTests : IClassFixture<Site>, IDisposable
     public void CancelRemovesThePartlyUploadedFile()
     {
         Upload(Example, "a.txt", 0, "part", ("RadUAG_newFileRequest", "True"));
-        var answer = site.Post(Example, [], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetPhysicalFolder", folder), ("RadUAG_cancel", "True"));
+        var answer = site.Post(Example, [], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetPhysicalFolder", Folder(Example)), ("RadUAG_cancel", "True"));
         Assert.Equal("true", answer["RadUAG_success"]);
-        Assert.False(File.Exists(Path.Combine(folder, "a.txt")));
+        Assert.False(File.Exists(Path.Combine(Folder(Example), "a.txt")));
     }
 
     [Fact]
     public void AldatixHandlerSavesTheFile()
     {
         var answer = Upload(Aldatix, "a.txt", 0, "data", ("MyParameter", "value"), ("RadUAG_finalFileRequest", "True"));
-        Assert.Equal("data", Read("a.txt"));
+        Assert.Equal("data", Read(Aldatix, "a.txt"));
         Assert.Equal("a.txt", answer["0_RadUAG_fileName"]);
     }
 
     [Fact]
     public void AldatixHandlerReportsAFailedSave()
     {
-        var answer = site.Post(Aldatix, ["data"], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetPhysicalFolder", Path.Combine(folder, "missing")), ("RadUAG_position", "0"));
+        var answer = site.Post(Aldatix, ["data"], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetPhysicalFolder", Path.Combine(Folder(Aldatix), "missing")), ("RadUAG_position", "0"));
         Assert.Equal("false", answer["0_RadUAG_success"]);
     }
 
     [Fact]
     public void ExistingFileIsReplacedOnlyWhenOverwriteIsAsked()
     {
-        File.WriteAllText(Path.Combine(folder, "a.txt"), "old content");
+        File.WriteAllText(Path.Combine(Folder(Example), "a.txt"), "old content");
         var refused = Upload(Example, "a.txt", 0, "new", ("RadUAG_newFileRequest", "True"));
         Assert.Equal("false", refused["0_RadUAG_success"]);
         Assert.Contains("File already exists", refused["0_RadUAG_message"]);
-        Assert.Equal("old content", Read("a.txt"));
+        Assert.Equal("old content", Read(Example, "a.txt"));
 
         Upload(Example, "a.txt", 0, "new", ("RadUAG_newFileRequest", "True"), ("RadUAG_overwriteExistingFiles", "True"));
-        Assert.Equal("new", Read("a.txt"));
+        Assert.Equal("new", Read(Example, "a.txt"));
     }
 
     [Fact]
@@ -90,32 +91,34 @@ public sealed class UploadTests : IClassFixture<Site>, IDisposable
     }
 
     [Fact]
-    public void TargetFolderIsMappedInsideTheSiteOnly()
+    public void TargetFoldersAreKeptInsideTheApplication()
     {
-        string name = "test-" + Guid.NewGuid().ToString("N");
-        string inside = Directory.CreateDirectory(Path.Combine(Site.Root, "002_341147UploadExampleWeb", name)).FullName;
-        try
-        {
-            site.Post(Example, ["data"], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetFolder", name), ("RadUAG_position", "0"));
-            Assert.Equal("data", File.ReadAllText(Path.Combine(inside, "a.txt")));
-        }
-        finally
-        {
-            Directory.Delete(inside, true);
-        }
+        Folder(Example);
+        site.Post(Example, ["data"], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetFolder", name), ("RadUAG_position", "0"));
+        Assert.Equal("data", Read(Example, "a.txt"));
 
         var outside = site.Post(Example, ["data"], ("RadUAG_fileName", "a.txt"), ("RadUAG_targetFolder", "../.."), ("RadUAG_position", "0"));
         Assert.Equal("false", outside["0_RadUAG_success"]);
         Assert.Contains("Error finding target folder", outside["0_RadUAG_message"]);
+
+        var physical = site.Post(Example, ["data"], ("RadUAG_fileName", name), ("RadUAG_targetPhysicalFolder", Path.GetTempPath()), ("RadUAG_position", "0"));
+        Assert.Equal("false", physical["0_RadUAG_success"]);
+        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), name)));
     }
 
     private Dictionary<string, string> Upload(string handler, string fileName, long position, string content, params (string, string)[] fields)
     {
-        return site.Post(handler, [content], [("RadUAG_fileName", fileName), ("RadUAG_targetPhysicalFolder", folder), ("RadUAG_position", position.ToString()), .. fields]);
+        return site.Post(handler, [content], [("RadUAG_fileName", fileName), ("RadUAG_targetPhysicalFolder", Folder(handler)), ("RadUAG_position", position.ToString()), .. fields]);
     }
 
-    private string Read(string fileName)
+    private string Read(string handler, string fileName)
     {
-        return File.ReadAllText(Path.Combine(folder, fileName));
+        return File.ReadAllText(Path.Combine(Folder(handler), fileName));
+    }
+
+    // The test's own folder inside the handler's web application.
+    private string Folder(string handler)
+    {
+        return Directory.CreateDirectory(Path.Combine(Site.Root, handler == Aldatix ? "001_AldatixUploadFileButtonWeb" : "002_341147UploadExampleWeb", name)).FullName;
     }
 }

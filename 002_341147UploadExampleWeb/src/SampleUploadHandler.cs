@@ -315,7 +315,10 @@ namespace _341147_UploadExample.Web
 
             if (!string.IsNullOrEmpty(path))
             {
-                return path;
+                // the request names this folder: keep it inside the application's folder
+                string root = Path.GetFullPath(this.Request.PhysicalApplicationPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                path = Path.GetFullPath(Path.Combine(root, path));
+                return (path + Path.DirectorySeparatorChar).StartsWith(root, StringComparison.Ordinal) ? path : null;
             }
 
             path = null;
