@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
+using System.Text.Json;
 
 namespace BackEnd.Tests;
 
@@ -51,11 +51,10 @@ public sealed class Site : IDisposable
             form.Add(part);
         }
 
-        string body = client.PostAsync(handler, form).Result.Content.ReadAsStringAsync().Result;
-
-        // A value runs up to the next key: the handler leaves quotes in its messages unescaped.
-        return Regex.Matches(body, "\\{\"Key\":\"(.*?)\",\"Value\":\"?(.*?)\"?\\}(?=,\\{\"Key\"|\\]\\}$)")
-            .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+        using var answer = JsonDocument.Parse(client.PostAsync(handler, form).Result.Content.ReadAsStringAsync().Result);
+        return answer.RootElement.GetProperty("JSONData").EnumerateArray().ToDictionary(
+            pair => pair.GetProperty("Key").GetString(),
+            pair => pair.GetProperty("Value").ValueKind == JsonValueKind.String ? pair.GetProperty("Value").GetString() : pair.GetProperty("Value").GetRawText());
     }
 
     public void Dispose()

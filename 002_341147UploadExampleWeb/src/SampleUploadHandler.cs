@@ -439,7 +439,7 @@ namespace _341147_UploadExample.Web
                     }
                     else
                     {
-                        val = "\"" + content + "\"";
+                        val = "\"" + content.Replace("\"", "\\\"") + "\"";
                     }
                 }
 
