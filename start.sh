@@ -1,15 +1,16 @@
 #!/bin/bash
 # Builds both web applications and serves them on 127.0.0.1:$PORT (8080 by default):
-# 002 at /example, 001 at /aldatix, through fastcgi-mono-server4 behind nginx. Ctrl+C stops both.
+# 341147_UploadExample.Web at /example, Aldatix.UploadFileButton.Web at /aldatix,
+# through fastcgi-mono-server4 behind nginx. Ctrl+C stops both.
 set -euo pipefail
 cd "$(dirname "$0")"
 PORT=${PORT:-8080}
 FASTCGI_PORT=$((PORT + 1))
-dotnet build 001_AldatixUploadFileButtonWeb/Aldatix.UploadFileButton.Web.csproj
+dotnet build Aldatix.UploadFileButton.Web/Aldatix.UploadFileButton.Web.csproj
 tmp=$(mktemp -d)
 chmod 755 "$tmp" # nginx's workers keep request bodies in it
 trap 'kill $(jobs -p) 2>/dev/null; rm -rf "$tmp"' EXIT
-fastcgi-mono-server4 /applications=/aldatix:$PWD/001_AldatixUploadFileButtonWeb,/example:$PWD/002_341147UploadExampleWeb \
+fastcgi-mono-server4 /applications=/aldatix:$PWD/Aldatix.UploadFileButton.Web,/example:$PWD/341147_UploadExample.Web \
     /socket=tcp:127.0.0.1:$FASTCGI_PORT &
 cat > "$tmp/nginx.conf" <<CONF
 daemon off;

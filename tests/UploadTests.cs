@@ -119,6 +119,6 @@ public sealed class UploadTests : IClassFixture<Site>, IDisposable
     // The test's own folder inside the handler's web application.
     private string Folder(string handler)
     {
-        return Directory.CreateDirectory(Path.Combine(Site.Root, handler == Aldatix ? "001_AldatixUploadFileButtonWeb" : "002_341147UploadExampleWeb", name)).FullName;
+        return Directory.CreateDirectory(Path.Combine(Site.Root, handler == Aldatix ? "Aldatix.UploadFileButton.Web" : "341147_UploadExample.Web", name)).FullName;
     }
 }
