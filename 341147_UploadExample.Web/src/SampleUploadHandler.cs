@@ -165,12 +165,12 @@ namespace _341147_UploadExample.Web
             {
                 this.AddReturnFileParam("RadUAG_fileName", fileName);
                 var data = string.Empty;
-                var features = this.GetAssociatedData();
-                if (features.Count > 0)
+                var associatedData = this.GetAssociatedData();
+                if (associatedData.Count > 0)
                 {
-                    foreach (var key in features.Keys)
+                    foreach (var key in associatedData.Keys)
                     {
-                        var value = features[key];
+                        var value = associatedData[key];
                         if (value == null)
                         {
                             value = "null";
