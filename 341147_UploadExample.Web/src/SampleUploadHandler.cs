@@ -288,9 +288,7 @@ namespace _341147_UploadExample.Web
         public virtual string GetFilePath()
         {
             var fileName = this.GetFileName();
-            var filePath = this.GetFilePath(fileName);
-
-            return filePath;
+            return this.GetFilePath(fileName);
         }
 
         public virtual string GetFilePath(string fileName)
